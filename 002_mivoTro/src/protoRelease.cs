@@ -17,6 +17,11 @@ namespace mivoTro
             
         }
 
+        public protoRelease()
+        {
+            InitializeComponent();
+        }
+
         protected static bool connected = false;
         protected string dll_folder = "\\Focus_Infinity\\addinXMLs";
         protected string inifile = "";

@@ -38,7 +38,7 @@ namespace mivoTro
 		internal actualrelease aREL = null;
 
 		private Focuser pForm;
-		private UsbHidPort usb;
+		internal UsbHidPort usb;
 
 		public Controller(Focuser pForm)
 		{
@@ -293,6 +293,17 @@ namespace mivoTro
 		// 位置をずらしながら撮影し、測定結果の最良焦点へ移動する
 		private void autofocus()
 		{
+			try
+			{
+				run_autofocus();
+			}
+			finally
+			{
+				pForm.BeginInvoke((MethodInvoker)delegate { pForm.picture.Invalidate(); });
+			}
+		}
+		private void run_autofocus()
+		{
 			bool capture = true;
 			pForm.Invoke((MethodInvoker)delegate
 			{
@@ -330,7 +341,6 @@ namespace mivoTro
 				this.Invoke((MethodInvoker)delegate { move(pForm.bestfocus); });
 				wait_stopped();
 			}
-			pForm.BeginInvoke((MethodInvoker)delegate { pForm.picture.Invalidate(); });
 		}
 		#endregion
 

@@ -121,7 +121,7 @@ namespace mivoTro
 			this.setting_menu.DropDownItems.AddRange(new ToolStripItem[] {
 			this.setting_menu_form, this.setting_menu_control5});
 			this.setting_menu.Name = "setting_menu";
-			this.setting_menu.Text = "設定";
+			this.setting_menu.Text = "各種設定";
 			this.setting_menu_form.Name = "setting_menu_form";
 			this.setting_menu_form.Click += new System.EventHandler(this.setting_menu_form_Click);
 			this.setting_menu_control5.Enabled = false;
@@ -323,9 +323,13 @@ namespace mivoTro
 		{
 			if (filedia.ShowDialog(this) == DialogResult.OK)
 			{
-				foreach (string f in filedia.FileNames) pending.Enqueue(f);
-				process();
+				open(filedia.FileNames);
 			}
+		}
+		internal void open(string[] files)
+		{
+			foreach (string f in files) pending.Enqueue(f);
+			process();
 		}
 		// 待っている画像を順に測る。測定枠が無ければ最初の画像を表示して待つ
 		internal void process()
@@ -541,7 +545,10 @@ namespace mivoTro
 				MessageBox.Show(LC.get_massage("画像が届きませんでした。キャプチャを終了します。"), this.Text);
 				return;
 			}
+			// 位置情報入力の間は監視を止める
+			capture_timer.Stop();
 			process();
+			if (capture_start) capture_timer.Start();
 		}
 		#endregion
 

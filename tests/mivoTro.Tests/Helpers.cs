@@ -1,0 +1,136 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using mivoTro;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace mivoTro.Tests
+{
+    static class Ui
+    {
+        // The main window as the program starts it, with the default parameters.
+        public static Focuser NewFocuser()
+        {
+            Focuser f = new Focuser();
+            f.PCset.current = new PCsettings(0);
+            f.Show();
+            Pump(() => false, 100);
+            return f;
+        }
+
+        public static void Pump(Func<bool> done, int ms)
+        {
+            int limit = Environment.TickCount + ms;
+            while (!done() && Environment.TickCount < limit)
+            {
+                Application.DoEvents();
+                Thread.Sleep(10);
+            }
+        }
+
+        // Answers each modal form of type T once, as a user would, while the program waits on it.
+        public static IDisposable Answer<T>(Action<T> act) where T : Form
+        {
+            HashSet<Form> done = new HashSet<Form>();
+            System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer();
+            timer.Interval = 50;
+            timer.Tick += delegate
+            {
+                foreach (T form in Application.OpenForms.OfType<T>().ToList())
+                {
+                    if (form.Visible && done.Add(form)) act(form);
+                }
+            };
+            timer.Start();
+            return new Undo(() => timer.Dispose());
+        }
+
+        // Types the next position of the queue into each posent dialog.
+        public static IDisposable TypePositions(Queue<double> positions, List<double> shown = null)
+        {
+            return Answer<posent>(p =>
+            {
+                NumericUpDown pos = p.Controls.OfType<NumericUpDown>().First();
+                if (shown != null) shown.Add((double)pos.Value);
+                pos.Value = (decimal)positions.Dequeue();
+                p.Controls.OfType<Button>().First().PerformClick();
+            });
+        }
+
+        public static T Find<T>(Control parent, string name) where T : Control
+        {
+            return (T)parent.Controls.Find(name, true)[0];
+        }
+
+        class Undo : IDisposable
+        {
+            Action a;
+            public Undo(Action a) { this.a = a; }
+            public void Dispose() { a(); }
+        }
+    }
+
+    static class Stars
+    {
+        public static string TempDir()
+        {
+            string d = Path.Combine(Path.GetTempPath(), "mivoTroTests", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(d);
+            return d;
+        }
+
+        // Round stars whose width grows with the distance from focus: sigma² = 4 + 16 (pos - focus)².
+        public static Bitmap Image(int w, int h, IEnumerable<Point> centers, double pos, double focus)
+        {
+            double s2 = 4 + 16 * (pos - focus) * (pos - focus);
+            Bitmap bm = new Bitmap(w, h, PixelFormat.Format24bppRgb);
+            List<Point> cs = centers.ToList();
+            for (int y = 0; y < h; y++)
+            {
+                for (int x = 0; x < w; x++)
+                {
+                    double v = 10;
+                    foreach (Point c in cs)
+                    {
+                        double d2 = (x - c.X) * (x - c.X) + (y - c.Y) * (y - c.Y);
+                        if (d2 < 900) v += 210 * Math.Exp(-d2 / (2 * s2));
+                    }
+                    int g = (int)Math.Min(255, v);
+                    bm.SetPixel(x, y, Color.FromArgb(g, g, g));
+                }
+            }
+            return bm;
+        }
+
+        public static string Save(Bitmap bm, string dir, string name)
+        {
+            string path = Path.Combine(dir, name);
+            bm.Save(path, ImageFormat.Png);
+            bm.Dispose();
+            return path;
+        }
+
+        // One star in the middle of a 200 by 160 image, one file per position.
+        public static string[] Series(string dir, double[] positions, double focus)
+        {
+            return positions.Select((p, i) => Save(Image(200, 160, new[] { new Point(100, 80) }, p, focus), dir, "star" + i + ".png")).ToArray();
+        }
+
+        // A star in the middle of every cell of an 8 by 6 grid over 640 by 480.
+        public static Point[] Grid()
+        {
+            List<Point> ps = new List<Point>();
+            for (int r = 0; r < 6; r++)
+                for (int c = 0; c < 8; c++)
+                    ps.Add(new Point(40 + 80 * c, 40 + 80 * r));
+            return ps.ToArray();
+        }
+    }
+}
