@@ -25,6 +25,15 @@ namespace mivoTro.Tests
             return f;
         }
 
+        // The program looks for its add-ins beside the running exe, here the test host.
+        public static string Addins()
+        {
+            string dir = Path.Combine(Application.StartupPath, "addins");
+            Directory.CreateDirectory(dir);
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "addins", "ReleaseAddin.dll"), Path.Combine(dir, "ReleaseAddin.dll"), true);
+            return dir;
+        }
+
         public static void Pump(Func<bool> done, int ms)
         {
             int limit = Environment.TickCount + ms;

@@ -22,7 +22,7 @@ namespace mivoTro
 			if (current_language != "ja")
 			{
 				// 英語表: 1行に「日本語 TAB 英語」
-				string file = Path.Combine(Path.GetDirectoryName(typeof(Language).Assembly.Location), "English.txt");
+				string file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "English.txt");
 				if (File.Exists(file))
 				{
 					foreach (string line in File.ReadAllLines(file))
