@@ -96,25 +96,25 @@ namespace mivoTro.Tests
         }
 
         // Round stars whose width grows with the distance from focus: sigma² = 4 + 16 (pos - focus)².
-        public static Bitmap Image(int w, int h, IEnumerable<Point> centers, double pos, double focus)
+        // The star numbered still keeps the width it has 1 mm from focus.
+        public static unsafe Bitmap Image(int w, int h, IEnumerable<Point> centers, double pos, double focus, int still = -1)
         {
-            double s2 = 4 + 16 * (pos - focus) * (pos - focus);
-            Bitmap bm = new Bitmap(w, h, PixelFormat.Format24bppRgb);
-            List<Point> cs = centers.ToList();
-            for (int y = 0; y < h; y++)
+            double[] v = Enumerable.Repeat(10.0, w * h).ToArray();
+            int n = 0;
+            foreach (Point c in centers)
             {
-                for (int x = 0; x < w; x++)
-                {
-                    double v = 10;
-                    foreach (Point c in cs)
-                    {
-                        double d2 = (x - c.X) * (x - c.X) + (y - c.Y) * (y - c.Y);
-                        if (d2 < 900) v += 210 * Math.Exp(-d2 / (2 * s2));
-                    }
-                    int g = (int)Math.Min(255, v);
-                    bm.SetPixel(x, y, Color.FromArgb(g, g, g));
-                }
+                double s2 = n++ == still ? 20 : 4 + 16 * (pos - focus) * (pos - focus);
+                for (int y = Math.Max(0, c.Y - 30); y < Math.Min(h, c.Y + 30); y++)
+                    for (int x = Math.Max(0, c.X - 30); x < Math.Min(w, c.X + 30); x++)
+                        v[y * w + x] += 210 * Math.Exp(-((x - c.X) * (x - c.X) + (y - c.Y) * (y - c.Y)) / (2 * s2));
             }
+            Bitmap bm = new Bitmap(w, h, PixelFormat.Format24bppRgb);
+            BitmapData d = bm.LockBits(new Rectangle(0, 0, w, h), ImageLockMode.WriteOnly, PixelFormat.Format24bppRgb);
+            byte* p = (byte*)d.Scan0;
+            for (int y = 0; y < h; y++)
+                for (int x = 0; x < w; x++)
+                    p[d.Stride * y + 3 * x] = p[d.Stride * y + 3 * x + 1] = p[d.Stride * y + 3 * x + 2] = (byte)Math.Min(255, v[y * w + x]);
+            bm.UnlockBits(d);
             return bm;
         }
 

@@ -796,8 +796,8 @@ namespace mivoTro
 				if (level < 0 ) {
 					level = pForm.PCset.current.slicelevel ;	
 				}
-				if (fiterr.Length > level) {
-					if (fiterr[level] < pForm.PCset.current.fiterrlimit) {
+				if (fiterr.Length > i) {
+					if (fiterr[i] < pForm.PCset.current.fiterrlimit) {
 						// The bar is pink or red above the mean and sky blue or blue below it. The
 						// darker colour is used beyond three standard deviations.
 						double error = (mean == double.MinValue) ? 0 : scopes[i].focus[level] - mean ;
@@ -851,8 +851,8 @@ namespace mivoTro
 			this.Text = thistext + " AVE = " + me + " SD = " + sdev ;
 		}
 		/// <summary>
-		/// Computes the mean and population SD of focus positions, over regions whose chosen
-		/// threshold's error is under fiterrlimit. Focuses 10, 12 and 14 give a mean of 12 and an
+		/// Computes the mean and population SD of focus positions, over regions whose own fit
+		/// error is under fiterrlimit. Focuses 10, 12 and 14 give a mean of 12 and an
 		/// SD of sqrt(8/3) ≈ 1.633. μ = double.MinValue means no region qualified.
 		/// </summary>
 		private void Distribution (sampleScope[] scopes,out double μ ,out double σ ) 
@@ -863,8 +863,8 @@ namespace mivoTro
 			int count = 0 ;
 			for (int i = 0 ; i < scopes.Length ; i++) {
 				int level = (pForm.PCset.current.autolevel ? optimallevel[i] : pForm.PCset.current.slicelevel) ;	
-				if (level >= 0 && fiterr.Length > level) {
-					if (fiterr[level] < pForm.PCset.current.fiterrlimit) {
+				if (level >= 0 && fiterr.Length > i) {
+					if (fiterr[i] < pForm.PCset.current.fiterrlimit) {
 						val += scopes[i].focus[level] ;
 						count++ ;
 					}
@@ -879,8 +879,8 @@ namespace mivoTro
 			count = 0 ;
 			for (int i = 0 ; i < scopes.Length ; i++) {
 				int level = (pForm.PCset.current.autolevel ? optimallevel[i] : pForm.PCset.current.slicelevel) ;	
-				if (level >= 0 && fiterr.Length > level) {
-					if (fiterr[level] < pForm.PCset.current.fiterrlimit) {
+				if (level >= 0 && fiterr.Length > i) {
+					if (fiterr[i] < pForm.PCset.current.fiterrlimit) {
 						val += Math.Pow (μ - scopes[i].focus[level] , 2) ;
 						count++ ;
 					}
