@@ -70,7 +70,7 @@ namespace mivoTro.Tests
                 analysis a = Run(f, dir, -1);
                 a.Close();
                 Ui.Pump(() => false, 200);
-                Assert.Empty(f.OwnedForms.OfType<analysis>().Where(x => !x.IsDisposed));
+                Assert.DoesNotContain(f.OwnedForms.OfType<analysis>(), x => !x.IsDisposed);
                 Assert.False(f.setting_menu_control5.Checked);
                 Assert.Single(Directory.GetFiles(dir, "*.csv"));
             }
