@@ -378,6 +378,8 @@ namespace mivoTro
 			{
 				using (posent p = new posent(this, PS_pos))
 				{
+					// Mono は表題の無い大きさのままにするので、表題付きで測り直す
+					p.ClientSize = p.ClientSize;
 					p.ShowDialog(this);
 				}
 			}
@@ -592,6 +594,7 @@ namespace mivoTro
 		{
 			using (circles c = new circles(this))
 			{
+				c.ClientSize = c.ClientSize;
 				c.ShowDialog(this);
 			}
 			picture.Invalidate();
