@@ -110,7 +110,6 @@ namespace mivoTro
 			this.target.Maximum = 100;
 			this.target.Name = "target";
 			this.target.Size = new Size(70, 20);
-			this.target.TextAlign = HorizontalAlignment.Right;
 			this.movebtn.BackColor = Color.Silver;
 			this.movebtn.FlatStyle = FlatStyle.Popup;
 			this.movebtn.ForeColor = Color.Black;
@@ -132,7 +131,6 @@ namespace mivoTro
 			this.step.Location = new Point(110, 92);
 			this.step.Name = "step";
 			this.step.Size = new Size(70, 20);
-			this.step.TextAlign = HorizontalAlignment.Right;
 			this.step.Value = 0.2M;
 			// 
 			// label3, count
@@ -145,7 +143,6 @@ namespace mivoTro
 			this.count.Minimum = 3;
 			this.count.Name = "count";
 			this.count.Size = new Size(70, 20);
-			this.count.TextAlign = HorizontalAlignment.Right;
 			this.count.Value = 5;
 			// 
 			// label4, exposure
@@ -158,7 +155,6 @@ namespace mivoTro
 			this.exposure.Maximum = 3600;
 			this.exposure.Name = "exposure";
 			this.exposure.Size = new Size(70, 20);
-			this.exposure.TextAlign = HorizontalAlignment.Right;
 			this.exposure.Value = 1;
 			// 
 			// autobtn

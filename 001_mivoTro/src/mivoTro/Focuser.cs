@@ -323,7 +323,10 @@ namespace mivoTro
 		{
 			if (filedia.ShowDialog(this) == DialogResult.OK)
 			{
-				open(filedia.FileNames);
+				// 名前の順に測る
+				string[] files = filedia.FileNames;
+				Array.Sort(files, StringComparer.Ordinal);
+				open(files);
 			}
 		}
 		internal void open(string[] files)
