@@ -60,5 +60,18 @@ namespace mivoTro.Tests
                 c.Close();
             }
         }
+
+        [Fact]
+        public void Output_report_holds_what_fits_after_its_two_header_bytes_and_refuses_more()
+        {
+            using (UsbHidPort port = new UsbHidPort())
+            {
+                port.CheckDevicePresent();
+                SpecifiedOutputReport report = new SpecifiedOutputReport(port.SpecifiedDevice);
+                Assert.True(report.SendData(new byte[report.Buffer.Length - 2]));
+                Assert.False(report.SendData(new byte[report.Buffer.Length - 1]));
+                Assert.False(report.SendData(new byte[report.Buffer.Length + 5]));
+            }
+        }
     }
 }

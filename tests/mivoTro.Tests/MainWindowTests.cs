@@ -96,6 +96,15 @@ namespace mivoTro.Tests
                     Assert.True(ring(320 + 196));
                     Assert.False(ring(320 + 150));
                 }
+
+                // A saved outer ratio below the inner's designer value comes back unchanged.
+                f.PCset.current.finder_dia_out = 0.15F;
+                f.PCset.current.finder_dia_in = 0.1F;
+                circles small = new circles(f);
+                small.Show();
+                Assert.Equal(0.15M, Ui.Find<NumericUpDown>(small, "outer").Value);
+                Ui.Find<Button>(small, "button1").PerformClick();
+                Assert.Equal(0.15F, f.PCset.current.finder_dia_out);
             }
         }
 

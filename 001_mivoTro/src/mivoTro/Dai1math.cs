@@ -117,7 +117,7 @@ namespace mivoTro
         {
             double x = p1.X - p2.X;
             double y = p1.Y - p2.Y;
-            if (r == 0) r = System.Double.MinValue;
+            if (r == 0) r = System.Double.Epsilon;
             return Math.Exp(-(x * x + y * y) / r);
         }
         /// <summary>

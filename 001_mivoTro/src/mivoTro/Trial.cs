@@ -225,6 +225,7 @@ namespace mivoTro
                 g2.DrawLine(aPen, b2.Width / 2 + 1, 0, b2.Width / 2 + 1, height);
                 g2.DrawLine(aPen, b2.Width / 2 + 1, b2.Height - height, b2.Width / 2 + 1, b2.Height);
                 g2.Dispose();
+                aPen.Dispose();
                 this.Tpbox.Image = b2;
             }
         }

@@ -97,7 +97,10 @@ namespace mivoTro {
 					dc.DrawLine(pen, prev, now);
 					prev = now;
 				}
+				pen.Dispose();
 			}
+			// 前回の画像を破棄する
+			if(Vgraph.Image != null) Vgraph.Image.Dispose();
 			Vgraph.Image = vB;
 			dc.Dispose();
 		}

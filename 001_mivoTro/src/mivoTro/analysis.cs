@@ -194,6 +194,13 @@ namespace mivoTro
 			// Rebuilds the regions only when there is no reference yet, the grid shape changed, or
 			// hh no longer equals pForm.ss / 2. Otherwise the existing regions stay.
 			if (template == null || this.Hdev != Hdev || this.Vdev != Vdev || hh != pForm.ss / 2) {
+				// The bitmaps of the regions being replaced are disposed first.
+				if (template != null) {
+					template.Dispose() ;
+				}
+				if (BW != null) {
+					BW.Dispose () ;
+				}
 				template = new Bitmap (BM) ;
 				this.Hdev = Hdev ;
 				this.Vdev = Vdev ;
@@ -239,6 +246,9 @@ namespace mivoTro
 			// together for the keys to stay in step.
 			sampleImage s = new sampleImage(images.Count,t.Tposition,t.Tpath) ;
 			images.Add (s.no.ToString(),s) ;
+			if (this.sampleImage != null) {
+				this.sampleImage.Dispose() ;
+			}
 			this.sampleImage = pForm.getImage(s.path) ;
 			Graphics gr = Graphics.FromImage (BW) ;
 			Rectangle TRects = new Rectangle (0,0,2*hw,2*hh) ;
@@ -727,7 +737,8 @@ namespace mivoTro
 				return ;
 			}
 			// Waits a second around a forced collection after each failed copy, repeating until
-			// the bitmap can be created.
+			// the bitmap can be created. The copy it replaces is disposed, the reference is kept.
+			Image old = originalpicture.Image ;
 			while (true) {
 				try {
 					originalpicture.Image = new Bitmap (template) ;
@@ -738,6 +749,9 @@ namespace mivoTro
 					continue ;
 				}
 				break ;
+			}
+			if (old != template) {
+				old.Dispose () ;
 			}
 			if (!draw) {
 				return ;
@@ -764,6 +778,7 @@ namespace mivoTro
 				gr.DrawLine (p,new Point (0,y * i),new Point (drawimage.Width,y * i)) ;
 			}
 
+			p.Dispose() ;
 			p = new Pen (Color.White) ;
 			p.Width = drawimage.Width / 56 ;
 			if (p.Width == 0) {
@@ -833,6 +848,8 @@ namespace mivoTro
 			gr.Dispose() ;
 			p.Dispose() ;
 			cp.Dispose() ;
+			stringFont.Dispose() ;
+			sb.Dispose() ;
 			while (true) {
 				try {
 					originalpicture.Image = new Bitmap (drawimage) ;
@@ -1005,7 +1022,7 @@ namespace mivoTro
 				}
 				int X = scopes[i].center.X ;
 				int Y = scopes[i].center.Y ;
-				if (X - hh <= sx && sx <= X + hh && Y - hh <= sy && sy <= Y + hh) {
+				if (X - hw <= sx && sx <= X + hw && Y - hh <= sy && sy <= Y + hh) {
 					break ;
 				}
 			}

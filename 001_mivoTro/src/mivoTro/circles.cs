@@ -185,9 +185,10 @@ namespace mivoTro
             InitializeComponent();
             pForm = F;
             // outer is set while inner still holds its designer value, so outer_ValueChanged may
-            // raise outer. Setting inner next lets inner_ValueChanged settle the pair.
+            // raise outer. Once inner holds its saved value, outer is set again to undo that.
             outer.Value = (decimal)pForm.PCset.current.finder_dia_out;
             inner.Value = (decimal)pForm.PCset.current.finder_dia_in;
+            outer.Value = (decimal)pForm.PCset.current.finder_dia_out;
 
             this.Text = pForm.LC.get_massage(this.Text);
             pForm.LC.convert(this.Controls, null);
