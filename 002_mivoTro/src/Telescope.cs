@@ -38,9 +38,11 @@ namespace mivoTro
             link();
         }
 
-        ~Telescope() { dispose(); }
+        ~Telescope() { if (instance == linked) dispose(); }
 
         ConstructorInfo constructor;
+        // The driver instance that this object's link made; a finalizer leaves a newer one alone.
+        object linked = null;
         
         private bool link()
         {
@@ -84,6 +86,7 @@ namespace mivoTro
                             instance = constructor.Invoke(new object[] { COM });
                             
 
+                            linked = instance;
                             if (instance != null)  { return true; }
                         }
                     }
@@ -112,8 +115,8 @@ namespace mivoTro
 
                     instance = null;
                     constructor = null;
-                    Methods = null;
-                    Propertys = null;
+                    Methods = new MethodInfo[5];
+                    Propertys = new PropertyInfo[9];
                     assembly = null;
                 }
             }

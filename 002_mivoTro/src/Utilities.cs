@@ -32,9 +32,11 @@ namespace mivoTro
             link();
         }
 
-        ~Utilities() { dispose(); }
+        ~Utilities() { if (instance == linked) dispose(); }
 
         ConstructorInfo constructor;
+        // The driver instance that this object's link made; a finalizer leaves a newer one alone.
+        object linked = null;
 
         private bool link()
         {
@@ -67,6 +69,7 @@ namespace mivoTro
                             instance = constructor.Invoke(new object[] {});
 
 
+                            linked = instance;
                             if (instance != null) { return true; }
 
                         }
@@ -101,8 +104,8 @@ namespace mivoTro
 
                     instance = null;
                     constructor = null;
-                    Methods = null;
-                    Propertys = null;
+                    Methods = new MethodInfo[2];
+                    Propertys = new PropertyInfo[1];
                     assembly = null;
                 }
             }

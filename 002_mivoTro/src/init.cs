@@ -346,17 +346,22 @@ namespace mivoTro
                 {
                     if (item.Name != "IRelease.dll")
                     {
-                        assembly = System.Reflection.Assembly.LoadFile(item.FullName);
-
-                        Type[] t = assembly.GetTypes();
-                        foreach (Type type in t)
+                        // A DLL that fails to load is left out; the others stay in the list.
+                        try
                         {
-                            if (type.GetInterface(interfacename) != null)
+                            assembly = System.Reflection.Assembly.LoadFile(item.FullName);
+
+                            Type[] t = assembly.GetTypes();
+                            foreach (Type type in t)
                             {
-                                list.Add(item.Name);
-                                break;
+                                if (type.GetInterface(interfacename) != null)
+                                {
+                                    list.Add(item.Name);
+                                    break;
+                                }
                             }
                         }
+                        catch { }
                     }
                 }
             }

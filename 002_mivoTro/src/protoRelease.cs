@@ -95,10 +95,11 @@ namespace mivoTro
             {
                 File.Delete(path);
                 //実行クラスのSettingsをXmlSerializerでstreamへ出力する
-                System.IO.Stream strm = new System.IO.FileStream(path, System.IO.FileMode.Create);
-                System.Xml.Serialization.XmlSerializer serializer = new XmlSerializer(type);
-                serializer.Serialize(strm, obj);
-                strm.Close();
+                using (System.IO.Stream strm = new System.IO.FileStream(path, System.IO.FileMode.Create))
+                {
+                    System.Xml.Serialization.XmlSerializer serializer = new XmlSerializer(type);
+                    serializer.Serialize(strm, obj);
+                }
 
             }
             catch (Exception err) { MessageBox.Show(err.ToString()); }
@@ -119,14 +120,15 @@ namespace mivoTro
             try
             {
                 // Streamオブジェクトを作る
-                System.IO.Stream strm = new System.IO.FileStream(path, System.IO.FileMode.Open);
-                // XmlSerializerオブジェクトを作成        
-                System.Xml.Serialization.XmlSerializer serializer = new XmlSerializer(type);  //XMLストリーミングクラスを選択
-                XmlReader reader = XmlReader.Create(strm, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null });
+                using (System.IO.Stream strm = new System.IO.FileStream(path, System.IO.FileMode.Open))
+                {
+                    // XmlSerializerオブジェクトを作成        
+                    System.Xml.Serialization.XmlSerializer serializer = new XmlSerializer(type);  //XMLストリーミングクラスを選択
+                    XmlReader reader = XmlReader.Create(strm, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null });
 
-                //ストリームデータをデシリアライズする
-                results = Convert.ChangeType(serializer.Deserialize(reader), type);  //Convert.ChangeType()を使ってキャストする(直接キャストできないので)
-                strm.Close();
+                    //ストリームデータをデシリアライズする
+                    results = Convert.ChangeType(serializer.Deserialize(reader), type);  //Convert.ChangeType()を使ってキャストする(直接キャストできないので)
+                }
             }
             catch { results = type.GetConstructor(new Type[] { }).Invoke(new object[] { }); }
 

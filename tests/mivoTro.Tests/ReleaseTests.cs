@@ -86,11 +86,12 @@ namespace mivoTro.Tests
         }
 
         [Fact]
-        public void Addin_list_names_the_addin_and_skips_the_library()
+        public void Addin_list_names_the_addin_and_skips_the_library_and_a_broken_dll()
         {
             string dir = Stars.TempDir();
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "IRelease.dll"), Path.Combine(dir, "IRelease.dll"));
             File.Copy(Path.Combine(Ui.Addins(), "ReleaseAddin.dll"), Path.Combine(dir, "ReleaseAddin.dll"));
+            File.WriteAllText(Path.Combine(dir, "Broken.dll"), "not an assembly");
             Assert.Equal(new[] { "ReleaseAddin.dll" }, sreach_DLLs.get_list(dir, ""));
         }
 

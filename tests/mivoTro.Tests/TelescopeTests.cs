@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Runtime.CompilerServices;
 using mivoTro;
 using Xunit;
 
@@ -41,6 +42,32 @@ namespace mivoTro.Tests
             scope.PulseGuide(2000);
             Assert.True(scope.IsPulseGuiding);
             scope.MoveAxis(0.5);
+        }
+
+        // Builds wrappers that nothing keeps, so the collector finalizes them.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        static void Dropped(string dll, int count)
+        {
+            for (int i = 0; i < count; i++)
+            {
+                new Utilities(dll);
+                new Telescope(dll, "TelescopeDriver.Mount");
+            }
+        }
+
+        [Fact]
+        public void A_new_wrapper_links_after_earlier_ones_and_keeps_its_driver_when_they_are_collected()
+        {
+            string dll = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TelescopeDriver.dll");
+            Dropped(dll, 2);
+            Utilities util = new Utilities(dll);
+            Telescope scope = new Telescope(dll, "TelescopeDriver.Mount");
+            Dropped(dll, 0);
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            util.DeviceType = "Telescope";
+            Assert.Equal("TelescopeDriver.Mount", util.Choose(""));
+            Assert.True(scope.has_telescope);
         }
     }
 }
