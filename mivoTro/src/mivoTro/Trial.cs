@@ -304,19 +304,19 @@ namespace mivoTro
                 {
                     for (j = 0; j < bmd.Width; j++)
                     {
-                        int YM = (j == 0) ? j : j - 1;
-                        int YP = (j == (bmd.Width - 1)) ? j : j + 1;
-                        int XM = (i == 0) ? i : i - 1;
-                        int XP = (i == (bmd.Height - 1)) ? i : i + 1;
-                        Idx = list[bmd.Width * XM + YM] +
-                            list[bmd.Width * i + YM] +
-                            list[bmd.Width * XP + YM] +
-                            list[bmd.Width * XM + j] +
+                        int x1 = (j == 0) ? j : j - 1;
+                        int x2 = (j == (bmd.Width - 1)) ? j : j + 1;
+                        int y1 = (i == 0) ? i : i - 1;
+                        int y2 = (i == (bmd.Height - 1)) ? i : i + 1;
+                        Idx = list[bmd.Width * y1 + x1] +
+                            list[bmd.Width * i + x1] +
+                            list[bmd.Width * y2 + x1] +
+                            list[bmd.Width * y1 + j] +
                             list[bmd.Width * i + j] +
-                            list[bmd.Width * XP + j] +
-                            list[bmd.Width * XM + YP] +
-                            list[bmd.Width * i + YP] +
-                            list[bmd.Width * XP + YP];
+                            list[bmd.Width * y2 + j] +
+                            list[bmd.Width * y1 + x2] +
+                            list[bmd.Width * i + x2] +
+                            list[bmd.Width * y2 + x2];
                         if (Idx > maxX)
                         {
                             maxX = Idx;
@@ -341,34 +341,34 @@ namespace mivoTro
             centerY = 0;	// センターY
             Point Point0 = (this.setting.darkpoint) ? darkest : brightest;
             double maximum = bmd.Width * this.setting.radius / 100.0;
-            double Bunny = maximum * maximum;
+            double blurradius = maximum * maximum;
             for (i = 0; i < bmd.Height; i++)
             {
                 for (j = 0; j < bmd.Width; j++)
                 {
-                    double Kara = 0;
+                    double P_i = 0;
                     Idx = list[bmd.Width * i + j];
                     if (this.setting.darkpoint)
                     {
                         if (Idx < bcriteria)
                         {
-                            Kara = (double)(255 + 255 + 255 - Idx) * sensitization;
+                            P_i = (double)(255 + 255 + 255 - Idx) * sensitization;
                         }
                     }
                     else if (Idx > bcriteria)
                     {
-                        Kara = (double)Idx * sensitization;
+                        P_i = (double)Idx * sensitization;
                     }
 
-                    if (Kara > 0)
+                    if (P_i > 0)
                     {
                         if (usebrightest)
                         {
-                            Kara = Kara * Dai1math.Gaussian(Point0, new System.Drawing.Point(j, i), Bunny);
+                            P_i = P_i * Dai1math.Gaussian(Point0, new System.Drawing.Point(j, i), blurradius);
                         }
-                        bccriteria = bccriteria + Kara;
-                        centerX = Kara * (double)j + centerX;
-                        centerY = Kara * (double)i + centerY;
+                        bccriteria = bccriteria + P_i;
+                        centerX = P_i * (double)j + centerX;
+                        centerY = P_i * (double)i + centerY;
                     }
                 }
             }

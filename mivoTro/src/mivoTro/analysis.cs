@@ -357,7 +357,7 @@ namespace mivoTro
 		/// </summary>
 		private unsafe int[] get_focussize (Rectangle area) 
 		{
-			int[] mergin = new int[9] ;
+			int[] slice = new int[9] ;
 			int[] area9 = new int[9] ;
 			// Clips the box to the image for LockBits. A negative origin moves to zero, and the
 			// width or height is trimmed at the far edge.
@@ -390,14 +390,14 @@ namespace mivoTro
 								int index = srcBmpData.Stride * y + 3 * x ;
 								// Brightness is the sum of the three channels, from 0 to 765, so
 								// channel order does not matter.
-								int red = bmpPtr [index] + bmpPtr [index + 1] + bmpPtr [index + 2] ;
-								if (hilevel < red ) {
-									hilevel = red ;
+								int level = bmpPtr [index] + bmpPtr [index + 1] + bmpPtr [index + 2] ;
+								if (hilevel < level ) {
+									hilevel = level ;
 								}
-								if (lolevel > red) {
-									lolevel = red ;
+								if (lolevel > level) {
+									lolevel = level ;
 								}
-								levels[y * srcBmpData.Width  + x] = red ;
+								levels[y * srcBmpData.Width  + x] = level ;
 							} catch (Exception e) {
 								System.Console.WriteLine(e.ToString()) ;
 								// A failed pixel read returns nine zeros.
@@ -411,18 +411,18 @@ namespace mivoTro
 					// index 8 the strictest.
 					if (pForm.PCset.current.darkpoint) {
 						for (int i = 0 ; i < 9 ; i++) {
-							mergin[i] = (100 - (10 * (i+1))) * (hilevel - lolevel) / 100 + lolevel ;
+							slice[i] = (100 - (10 * (i+1))) * (hilevel - lolevel) / 100 + lolevel ;
 							for (int p = 0 ; p < levels.Length ; p++) {
-								if (levels[p] <= mergin[i]) {
+								if (levels[p] <= slice[i]) {
 									area9[i]++;
 								}
 							}
 						}
 					} else {
 						for (int i = 0 ; i < 9 ; i++) {
-							mergin[i] = ((10 * (i+1)) * (hilevel - lolevel) / 100) + lolevel ;
+							slice[i] = ((10 * (i+1)) * (hilevel - lolevel) / 100) + lolevel ;
 							for (int p = 0 ; p < levels.Length ; p++) {
-								if (levels[p] >= mergin[i]) {
+								if (levels[p] >= slice[i]) {
 									area9 [i]++;
 								}
 							}
@@ -558,14 +558,14 @@ namespace mivoTro
 				for ( i = 0 ; i < srcBmpData.Height ; i++) {
 					for (j = 0 ; j < srcBmpData.Width ; j++) {
 						int index = srcBmpData.Stride * i+pixelSize*j ;
-						int red = bmpPtr [index] + bmpPtr [index + 1] + bmpPtr [index + 2] ;
-						if (red > max) {
-							max = red ;
+						int level = bmpPtr [index] + bmpPtr [index + 1] + bmpPtr [index + 2] ;
+						if (level > max) {
+							max = level ;
 						}
-						if (red < min) {
-							min = red ;
+						if (level < min) {
+							min = level ;
 						}
-						levels[srcBmpData.Width * i + j] = red ;
+						levels[srcBmpData.Width * i + j] = level ;
 					}
 				}
 			} catch (System.Exception e) {
