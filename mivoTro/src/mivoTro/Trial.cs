@@ -133,7 +133,7 @@ namespace mivoTro
                         for (int j = 0; j < bmd.Width; j++)
                         {
                             int Idx = bmd.Stride * i + 3 * j;
-                            int tmp = ((int)pt[Idx] + (int)pt[Idx + 1] + (int)pt[Idx + 2]); // 階調を足しこんで、面積を広くする
+                            int tmp = pt[Idx] + pt[Idx + 1] + pt[Idx + 2]; // 階調を足しこんで、面積を広くする
                             if (max < tmp)
                             {
                                 max = tmp;
@@ -231,7 +231,7 @@ namespace mivoTro
         }
         private System.Drawing.Color get_defcolor()
         {
-            return System.Drawing.Color.FromArgb((int)this.setting.scopecolor[0], (int)this.setting.scopecolor[1], (int)this.setting.scopecolor[2]);
+            return System.Drawing.Color.FromArgb(this.setting.scopecolor[0], this.setting.scopecolor[1], this.setting.scopecolor[2]);
         }
         internal unsafe System.Drawing.Point get_center(bool usebrightest, int sensitization)
         {
@@ -269,7 +269,7 @@ namespace mivoTro
                     for (j = 0; j < bmd.Width; j++)
                     {
                         Idx = bmd.Stride * i + bppbyte * j;
-                        val = ((int)pt[Idx] + (int)pt[Idx + 1] + (int)pt[Idx + 2]);	// 階調を足しこんで、面積を広くする
+                        val = pt[Idx] + pt[Idx + 1] + pt[Idx + 2];	// 階調を足しこんで、面積を広くする
                         if (val > maxX)
                         {
                             maxX = val;
@@ -367,8 +367,8 @@ namespace mivoTro
                             P_i = P_i * Dai1math.Gaussian(Point0, new System.Drawing.Point(j, i), blurradius);
                         }
                         bccriteria = bccriteria + P_i;
-                        centerX = P_i * (double)j + centerX;
-                        centerY = P_i * (double)i + centerY;
+                        centerX = P_i * j + centerX;
+                        centerY = P_i * i + centerY;
                     }
                 }
             }

@@ -639,11 +639,11 @@ namespace mivoTro
 						if (index < levelmax) {
 							// Dark pixels are weighted by 765 minus their level, so darker pixels
 							// pull the centroid harder.
-							P_i = (double)(765 - index)  * (double)pForm.PCset.current.sensitization;
+							P_i = (double)(765 - index)  * pForm.PCset.current.sensitization;
 						}
 					} else {
 						if (index > levelmax) {
-							P_i = (double)index *  (double)pForm.PCset.current.sensitization;
+							P_i = (double)index *  pForm.PCset.current.sensitization;
 						}
 					}
 					if (P_i > 0.0) {
@@ -688,7 +688,7 @@ namespace mivoTro
 				Size lastsize = buf ;
 				double picrate ;
 				try {
-					Size PS = (Size) template.Size ;
+					Size PS = template.Size ;
 					picrate = (double) PS.Width / (double) PS.Height ;
 				} catch {
 					return ;
@@ -832,8 +832,7 @@ namespace mivoTro
 						// The bar is hh long per standard deviation and points upward for positive
 						// deviation. Error 0.02, SD 0.01 and hh 20 give 40 pixels. A drawing
 						// failure leaves the bar out.
-						double len1 = hh * error / (1 * sd) ;
-						int len = (int) len1 ;
+						int len = (int) (hh * error / sd) ;
 						try {
 							gr.DrawLine (p,new Point (X - 2 * hw,Y),new Point (X - 2 * hw,Y - len));
 						} catch {

@@ -63,7 +63,7 @@ namespace mivoTro
         private void button1_Click(object sender, EventArgs e)
         {
             bool flag = ((this.pForm.ctrl != null) && (this.pForm.ctrl.release_thread != null)) && this.pForm.ctrl.release_thread.IsAlive;
-            if ((this.pForm.capture_start && ((((this.slicelevel.SelectedIndex != this.PCset.slicelevel) || (this.FITS_dark_trim.Value != (decimal) this.PCset.FITS_dark_trim)) || (this.FITS_bright_trim.Value != (decimal) this.PCset.FITS_bright_trim)) || (this.autolevel.Checked != this.PCset.autolevel))) || (flag && ((this.waitting_time.Value != (decimal) this.PCset.waitting_time) || ((string) this.Addins.SelectedItem != this.PCset.releaseAddin))))
+            if ((this.pForm.capture_start && ((((this.slicelevel.SelectedIndex != this.PCset.slicelevel) || (this.FITS_dark_trim.Value != (decimal) this.PCset.FITS_dark_trim)) || (this.FITS_bright_trim.Value != (decimal) this.PCset.FITS_bright_trim)) || (this.autolevel.Checked != this.PCset.autolevel))) || (flag && ((this.waitting_time.Value != this.PCset.waitting_time) || ((string) this.Addins.SelectedItem != this.PCset.releaseAddin))))
             {
                 MessageBox.Show(this.pForm.LC.get_massage("現在使用中のため変更は出来ません。"), base.Text);
             }
@@ -652,16 +652,16 @@ namespace mivoTro
                 this.slicelevel.Items.Add(i + "0%");
             }
             this.slicelevel.SelectedIndex = this.PCset.slicelevel;
-            this.waitting_time.Value = (decimal) this.PCset.waitting_time;
+            this.waitting_time.Value = this.PCset.waitting_time;
             this.approach.Checked = this.PCset.approach;
-            this.FITS_dark_trim.Value = (decimal) ((double) this.PCset.FITS_dark_trim);
-            this.FITS_bright_trim.Value = (decimal) ((double) this.PCset.FITS_bright_trim);
+            this.FITS_dark_trim.Value = (decimal) this.PCset.FITS_dark_trim;
+            this.FITS_bright_trim.Value = (decimal) this.PCset.FITS_bright_trim;
             this.use_existent.Checked = this.PCset.use_existent;
             this.autolevel.Checked = this.PCset.autolevel;
             this.Colorsample.BackColor = this.pForm.get_defcolor();
             this.Colorsample2.BackColor = this.pForm.get_defcolor2();
             this.target_folder.Text = this.PCset.target_folder;
-            this.expiration.Value = (decimal) this.PCset.expiration;
+            this.expiration.Value = this.PCset.expiration;
             this.Addins.Items.Clear();
             this.path = Dai1math.addin_path();
             List<string> list = sreach_DLLs.get_list(this.path, "");
