@@ -65,21 +65,21 @@ namespace mivoTro
                         if (type.GetInterface("ITelescope") != null)
                         {
 
-                            Methods[0] = type.GetMethod("GuideDirections");
-                            Methods[1] = type.GetMethod("TelescopeAxes");
-                            Methods[2] = type.GetMethod("PulseGuide");
-                            Methods[3] = type.GetMethod("MoveAxis");
-                            Methods[4] = type.GetMethod("Dispose");
+                            Methods[(int)method.GuideDirections] = type.GetMethod("GuideDirections");
+                            Methods[(int)method.TelescopeAxes] = type.GetMethod("TelescopeAxes");
+                            Methods[(int)method.PulseGuide] = type.GetMethod("PulseGuide");
+                            Methods[(int)method.MoveAxis] = type.GetMethod("MoveAxis");
+                            Methods[(int)method.Dispose] = type.GetMethod("Dispose");
                             
-                            Propertys[0] = type.GetProperty("Direction");
-                            Propertys[1] = type.GetProperty("GDirection");
-                            Propertys[2] = type.GetProperty("Connected");
-                            Propertys[3] = type.GetProperty("has_telescope");
-                            Propertys[4] = type.GetProperty("CanPulseGuide");
-                            Propertys[5] = type.GetProperty("AtPark");
-                            Propertys[6] = type.GetProperty("IsPulseGuiding");
-                            Propertys[7] = type.GetProperty("GuideRateRightAscension");
-                            Propertys[8] = type.GetProperty("GuideRateDeclination");
+                            Propertys[(int)property.Direction] = type.GetProperty("Direction");
+                            Propertys[(int)property.GDirection] = type.GetProperty("GDirection");
+                            Propertys[(int)property.Connected] = type.GetProperty("Connected");
+                            Propertys[(int)property.has_telescope] = type.GetProperty("has_telescope");
+                            Propertys[(int)property.CanPulseGuide] = type.GetProperty("CanPulseGuide");
+                            Propertys[(int)property.AtPark] = type.GetProperty("AtPark");
+                            Propertys[(int)property.IsPulseGuiding] = type.GetProperty("IsPulseGuiding");
+                            Propertys[(int)property.GuideRateRightAscension] = type.GetProperty("GuideRateRightAscension");
+                            Propertys[(int)property.GuideRateDeclination] = type.GetProperty("GuideRateDeclination");
 
                             constructor = type.GetConstructor(new Type[] { typeof(string) });
                             

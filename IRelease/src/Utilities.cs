@@ -60,10 +60,10 @@ namespace mivoTro
                         if (type.GetInterface("IUtilities") != null)
                         {
 
-                            Methods[0] = type.GetMethod("Choose");
-                            Methods[1] = type.GetMethod("Dispose");
+                            Methods[(int)method.Choose] = type.GetMethod("Choose");
+                            Methods[(int)method.Dispose] = type.GetMethod("Dispose");
 
-                            Propertys[0] = type.GetProperty("DeviceType");
+                            Propertys[(int)property.DeviceType] = type.GetProperty("DeviceType");
 
                             constructor = type.GetConstructor(new Type[] {});
                             instance = constructor.Invoke(new object[] {});
