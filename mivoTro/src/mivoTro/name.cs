@@ -21,11 +21,10 @@ namespace mivoTro
             Object[] obj = myA.GetCustomAttributes(true);
             foreach (Object attr in obj)
             {
-                // The match is on the exact attribute type, and the throwaway instance only
-                // supplies that type. The first trademark found is returned with surrounding
-                // spaces trimmed.
+                // The match is on the exact attribute type. The first trademark found is
+                // returned with surrounding spaces trimmed.
                 if (attr.GetType()
-                    == new System.Reflection.AssemblyTrademarkAttribute("").GetType())
+                    == typeof(System.Reflection.AssemblyTrademarkAttribute))
                 {
                     return ((System.Reflection.AssemblyTrademarkAttribute)attr).Trademark.Trim();
                 }
@@ -45,7 +44,7 @@ namespace mivoTro
                 // The same search for the product attribute, whose value names the folder that
                 // Dai1math.xml_path builds under the user's documents.
                 if (attr.GetType()
-                    == new System.Reflection.AssemblyProductAttribute("").GetType())
+                    == typeof(System.Reflection.AssemblyProductAttribute))
                 {
                     return ((System.Reflection.AssemblyProductAttribute)attr).Product.Trim();
                 }
